@@ -1,10 +1,12 @@
 // Ejemplo: hace la parte del cargador BepInEx y del juego con los stand-ins de stubs/, para probar el
 // plug-in con archivos de traduccion propios. Lee los sucesos del juego de la entrada, uno por fotograma.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
+using HarmonyLib;
 using TraduccionES;
 using UnityEngine;
 
@@ -22,12 +24,16 @@ while ((linea = Console.ReadLine()) != null)
 {
     string[] partes = linea.Trim().Split(' ', 2);
     string resto = partes.Length > 1 ? partes[1] : "";
+    string[] kv = resto.Split(' ', 2);
+    string clave = kv[0], texto = kv.Length > 1 ? kv[1] : "";
     switch (partes[0])
     {
         case "language": Localization.instance.SetupLanguage(resto); break;
-        case "addword":
-            string[] kv = resto.Split(' ', 2);
-            Localization.instance.AddWord(kv[0], kv.Length > 1 ? kv[1] : "");
+        case "addword": Localization.instance.AddWord(clave, texto); break;
+        // otro mod escribe directamente en la tabla del juego, sin AddWord
+        case "set":
+            var tabla = (Dictionary<string, string>)AccessTools.Field(typeof(Localization), "m_translations").GetValue(Localization.instance);
+            tabla[clave] = texto;
             break;
         case "menu": new FejdStartup().Start(); break;
         case "world": new ZNetScene().Awake(); break;
