@@ -280,7 +280,7 @@ namespace TraduccionES
                 // null target because m_localizationSettings is read as a static field.
                 var settings = fSettings.GetValue(null);
                 var prop = settings.GetType().GetProperty("Localizations", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                var lista = prop == null ? null : prop.GetValue(settings, null) as System.Collections.IEnumerable;
+                var lista = prop == null ? null : prop.GetValue(settings, null) as IEnumerable;
                 MethodInfo dqm = AccessTools.Method(typeof(Localization), "DoQuoteLineSplit");
                 if (lista == null || dqm == null) return;
                 foreach (var o in lista)
@@ -344,7 +344,7 @@ namespace TraduccionES
         }
 
         // ejecuta una accion tras esperar unos segundos
-        internal static IEnumerator DespuesDe(float seg, System.Action a)
+        internal static IEnumerator DespuesDe(float seg, Action a)
         {
             yield return new WaitForSeconds(seg);
             // Exceptions are logged rather than thrown out of the coroutine.
